@@ -56,6 +56,89 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 		
 		#region Windows Form Designer generated code
 		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent(bool bRemove)
+		{
+			this.bRemovePatcher = bRemove;
+			this.components = new System.ComponentModel.Container();
+			this.pictureBox1 = new System.Windows.Forms.PictureBox();
+			this.downloadProgressLbl = new System.Windows.Forms.Label();
+			this.progressBar = new System.Windows.Forms.ProgressBar();
+			this.totalBytesLbl = new System.Windows.Forms.Label();
+			this.bytesDownloadedTextBox = new System.Windows.Forms.TextBox();
+			this.totalBytesTextBox = new System.Windows.Forms.TextBox();
+			this.timer1 = new System.Windows.Forms.Timer(this.components);
+			this.SuspendLayout();
+			// 
+			// pictureBox1
+			// 
+			this.pictureBox1.Location = new System.Drawing.Point(8, 8);
+			this.pictureBox1.Name = "pictureBox1";
+			this.pictureBox1.Size = new System.Drawing.Size(304, 96);
+			this.pictureBox1.TabIndex = 0;
+			this.pictureBox1.TabStop = false;
+			// 
+			// downloadProgressLbl
+			// 
+			this.downloadProgressLbl.Location = new System.Drawing.Point(8, 112);
+			this.downloadProgressLbl.Name = "downloadProgressLbl";
+			this.downloadProgressLbl.Size = new System.Drawing.Size(304, 16);
+			this.downloadProgressLbl.TabIndex = 1;
+			// 
+			// progressBar
+			// 
+			this.progressBar.Location = new System.Drawing.Point(8, 132);
+			this.progressBar.Name = "progressBar";
+			this.progressBar.Size = new System.Drawing.Size(304, 20);
+			this.progressBar.TabIndex = 2;
+			// 
+			// totalBytesLbl
+			// 
+			this.totalBytesLbl.Location = new System.Drawing.Point(8, 156);
+			this.totalBytesLbl.Name = "totalBytesLbl";
+			this.totalBytesLbl.Size = new System.Drawing.Size(304, 16);
+			this.totalBytesLbl.TabIndex = 3;
+			// 
+			// bytesDownloadedTextBox
+			// 
+			this.bytesDownloadedTextBox.Location = new System.Drawing.Point(8, 176);
+			this.bytesDownloadedTextBox.Name = "bytesDownloadedTextBox";
+			this.bytesDownloadedTextBox.ReadOnly = true;
+			this.bytesDownloadedTextBox.Size = new System.Drawing.Size(148, 20);
+			this.bytesDownloadedTextBox.TabIndex = 4;
+			// 
+			// totalBytesTextBox
+			// 
+			this.totalBytesTextBox.Location = new System.Drawing.Point(164, 176);
+			this.totalBytesTextBox.Name = "totalBytesTextBox";
+			this.totalBytesTextBox.ReadOnly = true;
+			this.totalBytesTextBox.Size = new System.Drawing.Size(148, 20);
+			this.totalBytesTextBox.TabIndex = 5;
+			// 
+			// timer1
+			// 
+			this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
+			// 
+			// WebDownloadForm
+			// 
+			this.ClientSize = new System.Drawing.Size(320, 204);
+			this.Controls.AddRange(new System.Windows.Forms.Control[] {
+																		  this.pictureBox1,
+																		  this.downloadProgressLbl,
+																		  this.progressBar,
+																		  this.totalBytesLbl,
+																		  this.bytesDownloadedTextBox,
+																		  this.totalBytesTextBox});
+			this.Name = "WebDownloadForm";
+			this.Text = "Launcher";
+			this.Load += new System.EventHandler(this.WebDownloadForm_Load);
+			this.ResumeLayout(false);
+
+		}
+
+		/// <summary>
 		/// The main entry point for the application.
 		/// </summary>
 		[STAThread]

@@ -290,7 +290,7 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 						// We have all the files we need ( or have downloaded them)... lets start the game..
 						downloadProgressLbl.Text = "Launching WarScale";
 						totalBytesLbl.Text = "";							
-						Process.Start(".\\WARSCALE.EXE", "ELMETOSAC");
+						Process.Start(".\\WARSCALE.exe", "ELMETOSAC");
 						Application.Exit();
 					}
 					break;
@@ -361,7 +361,7 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 					// We have all the files we need ( or have downloaded them)... lets start the game..
 					downloadProgressLbl.Text = "Launching WarScale";
 					totalBytesLbl.Text = "";							
-					Process.Start(".\\WARSCALE.EXE", "ELMETOSAC");
+					Process.Start(".\\WARSCALE.exe", "ELMETOSAC");
 					Application.Exit();
 					break;
 
@@ -404,7 +404,7 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 					// We have all the files we need ( or have downloaded them)... lets start the game..
 					downloadProgressLbl.Text = "Launching WarScale";
 					totalBytesLbl.Text = "";							
-					Process.Start(".\\WARSCALE.EXE", "ELMETOSAC");
+					Process.Start(".\\WARSCALE.exe", "ELMETOSAC");
 					Application.Exit();
 					break;
 			}

@@ -298,7 +298,7 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 				case -3:
 					// This is our own patcher... UI.DLL may cause us to rego this file..
 					NumBytes = dataDownloaded.GetLength(0);
-					Stream outbytesUI = File.OpenWrite(".\\LAUNCHER2.EXE");
+					Stream outbytesUI = File.Create(".\\LAUNCHER2.EXE");
 					outbytesUI.Write(dataDownloaded, 0, NumBytes);
 					outbytesUI.Close();
 
@@ -319,7 +319,7 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 				case -4:
 					// we now have our latest patch... Run it..
 					NumBytes = dataDownloaded.GetLength(0);
-					Stream out1 = File.OpenWrite(".\\PATCHER.EXE");
+					Stream out1 = File.Create(".\\PATCHER.EXE");
 					out1.Write(dataDownloaded, 0, NumBytes);
 					out1.Close();
 					totalBytesLbl.Text = "";							

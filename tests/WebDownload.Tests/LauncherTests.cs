@@ -115,6 +115,7 @@ public class LauncherTests : IDisposable
 		Serve(0, "20261201", 2);
 		File.WriteAllText(Path.Combine(served, "Launcher.exe"), "new launcher");
 		File.WriteAllBytes(Path.Combine(served, "PATCHER.EXE"), StandIn);
+		File.WriteAllText(GameFile("LAUNCHER2.EXE"), "an older and longer launcher");
 		Assert.Equal(new [] { "PATCHER.EXE" }, Launch(""));
 		Assert.Equal("new launcher", File.ReadAllText(GameFile("LAUNCHER2.EXE")));
 		Assert.Equal(StandIn, File.ReadAllBytes(GameFile("PATCHER.EXE")));

@@ -192,18 +192,18 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 			{
 				case -1:
 					// We initially download the  WSV.DAT file
-					// This file contains the verion date... We need to compare it with our own version date
+					// This file contains the version date... We need to compare it with our own version date
 					// ...if we are older... download the WARSCALE.exe also.
 					if(dataDownloaded[0] != 1)
 					{
 						downloadProgressLbl.Text = "Downloading file " + Convert.ToString(iFileCounter,10) + "/2";
-						DownloadThread helloWorld = new DownloadThread();
+						DownloadThread download = new DownloadThread();
 
-						helloWorld.DownloadUrl = "http://updates.example/warscale/Launcher.exe";
-						helloWorld.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
-						helloWorld.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
+						download.DownloadUrl = "http://updates.example/warscale/Launcher.exe";
+						download.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
+						download.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
 
-						Thread downloadThread = new Thread( new ThreadStart( helloWorld.Download ) );
+						Thread downloadThread = new Thread( new ThreadStart( download.Download ) );
 						downloadThread.Start();
 						iFileID = -3;
 						break;
@@ -211,14 +211,14 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 
 					// First the version
 					Int64 lDate = 0;
-					string sDVerion = "";
+					string sDVersion = "";
 					string sMVersion = "";
 
 					for(int i=1; i< 9; i++)
 					{
 						lDate = (lDate*10) + (Int64)dataDownloaded[i];
 					}
-					sDVerion = System.Convert.ToString (lDate, 10);
+					sDVersion = System.Convert.ToString (lDate, 10);
 
 					// and now iLast
 					iLastID =  dataDownloaded[9];
@@ -238,9 +238,9 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 						sMVersion = "00000000";
 
 					sMVersion.Trim();
-					sDVerion.Trim();
+					sDVersion.Trim();
 
-					if(String.Compare(sMVersion,sDVerion) <= 0)
+					if(String.Compare(sMVersion,sDVersion) <= 0)
 					{
 						// Dowload the WARSCALE
 						iNumFiles ++;
@@ -250,13 +250,13 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 						if(File.Exists(".\\WARSCALE.exe"))
 							File.Delete(".\\WARSCALE.exe");
 
-						DownloadThread helloWorld = new DownloadThread();
+						DownloadThread download = new DownloadThread();
 
-						helloWorld.DownloadUrl	 = "http://updates.example/warscale/WARSCALE.EXE";
-						helloWorld.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
-						helloWorld.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
+						download.DownloadUrl	 = "http://updates.example/warscale/WARSCALE.EXE";
+						download.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
+						download.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
 
-						Thread downloadThread = new Thread( new ThreadStart( helloWorld.Download ) );
+						Thread downloadThread = new Thread( new ThreadStart( download.Download ) );
 						downloadThread.Start();
 						iFileID = -2;
 						
@@ -275,13 +275,13 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 							{
 								downloadProgressLbl.Text = "Downloading file " + Convert.ToString(iFileCounter,10) + "/" + Convert.ToString(iNumFiles,10);
 
-								DownloadThread helloWorld = new DownloadThread();
+								DownloadThread download = new DownloadThread();
 
-								helloWorld.DownloadUrl = "http://updates.example/warscale/" + szFile;
-								helloWorld.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
-								helloWorld.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
+								download.DownloadUrl = "http://updates.example/warscale/" + szFile;
+								download.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
+								download.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
 
-								Thread downloadThread = new Thread( new ThreadStart( helloWorld.Download ) );
+								Thread downloadThread = new Thread( new ThreadStart( download.Download ) );
 								downloadThread.Start();
 								iFileID = i;
 								return;
@@ -298,20 +298,20 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 				case -3:
 					// This is our own patcher... UI.DLL may cause us to rego this file..
 					NumBytes = dataDownloaded.GetLength(0);
-					Stream outbytesUI = File.Create(".\\LAUNCHER2.EXE");
-					outbytesUI.Write(dataDownloaded, 0, NumBytes);
-					outbytesUI.Close();
+					Stream outbytesLauncher = File.Create(".\\LAUNCHER2.EXE");
+					outbytesLauncher.Write(dataDownloaded, 0, NumBytes);
+					outbytesLauncher.Close();
 
 					// Continue with the download..
 					iFileCounter ++;
 					downloadProgressLbl.Text = "Downloading file " + Convert.ToString(iFileCounter,10) + "/2";
-					DownloadThread helloWorld2 = new DownloadThread();
+					DownloadThread download2 = new DownloadThread();
 
-					helloWorld2.DownloadUrl = "http://updates.example/warscale/PATCHER.EXE";
-					helloWorld2.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
-					helloWorld2.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
+					download2.DownloadUrl = "http://updates.example/warscale/PATCHER.EXE";
+					download2.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
+					download2.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
 
-					Thread downloadThread2 = new Thread( new ThreadStart( helloWorld2.Download ) );
+					Thread downloadThread2 = new Thread( new ThreadStart( download2.Download ) );
 					downloadThread2.Start();
 					iFileID = -4;
 					break;
@@ -319,9 +319,9 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 				case -4:
 					// we now have our latest patch... Run it..
 					NumBytes = dataDownloaded.GetLength(0);
-					Stream out1 = File.Create(".\\PATCHER.EXE");
-					out1.Write(dataDownloaded, 0, NumBytes);
-					out1.Close();
+					Stream outbytesPatcher = File.Create(".\\PATCHER.EXE");
+					outbytesPatcher.Write(dataDownloaded, 0, NumBytes);
+					outbytesPatcher.Close();
 					totalBytesLbl.Text = "";							
 					Process.Start(".\\PATCHER.EXE", "");
 					Application.Exit();
@@ -346,13 +346,13 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 						{
 							downloadProgressLbl.Text = "Downloading file " + Convert.ToString(iFileCounter,10) + "/" + Convert.ToString(iNumFiles,10);
 
-							DownloadThread helloWorld1 = new DownloadThread();
+							DownloadThread download1 = new DownloadThread();
 
-							helloWorld1.DownloadUrl = "http://updates.example/warscale/" + szFile;
-							helloWorld1.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
-							helloWorld1.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
+							download1.DownloadUrl = "http://updates.example/warscale/" + szFile;
+							download1.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
+							download1.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
 
-							Thread downloadThread1 = new Thread( new ThreadStart( helloWorld1.Download ) );
+							Thread downloadThread1 = new Thread( new ThreadStart( download1.Download ) );
 							downloadThread1.Start();
 							iFileID = i;
 							return;
@@ -389,13 +389,13 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 						{
 							downloadProgressLbl.Text = "Downloading file " + Convert.ToString(iFileCounter,10) + "/" + Convert.ToString(iNumFiles,10);
 
-							DownloadThread helloWorld = new DownloadThread();
+							DownloadThread download = new DownloadThread();
 
-							helloWorld.DownloadUrl = "http://updates.example/warscale/" + szFile;
-							helloWorld.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
-							helloWorld.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
+							download.DownloadUrl = "http://updates.example/warscale/" + szFile;
+							download.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
+							download.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
 
-							Thread downloadThread = new Thread( new ThreadStart( helloWorld.Download ) );
+							Thread downloadThread = new Thread( new ThreadStart( download.Download ) );
 							downloadThread.Start();
 							iFileID = i;
 							return;
@@ -433,13 +433,13 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 			progressBar.Maximum = 0;
 			progressBar.Value = 0;
 
-			DownloadThread helloWorld = new DownloadThread();
+			DownloadThread download = new DownloadThread();
 
-			helloWorld.DownloadUrl		   = "http://updates.example/warscale/WSV.DAT";
-			helloWorld.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
-			helloWorld.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
+			download.DownloadUrl		   = "http://updates.example/warscale/WSV.DAT";
+			download.CompleteCallback += new DownloadCompleteHandler( DownloadCompleteCallback );
+			download.ProgressCallback += new DownloadProgressHandler( DownloadProgressCallback );
 
-			Thread downloadThread = new Thread( new ThreadStart( helloWorld.Download ) );
+			Thread downloadThread = new Thread( new ThreadStart( download.Download ) );
 			downloadThread.Start();
 
 		}

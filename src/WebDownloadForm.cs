@@ -216,7 +216,7 @@ namespace VELVOTEC.Utils.WebDownload.Tester
 
 					for(int i=1; i< 9; i++)
 					{
-						lDate = (lDate*10) + (Int64)dataDownloaded[i];
+						lDate = (lDate*10) + dataDownloaded[i];
 					}
 					sDVersion = System.Convert.ToString (lDate, 10);
 
